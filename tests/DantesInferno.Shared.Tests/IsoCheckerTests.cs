@@ -159,5 +159,25 @@ namespace DantesInferno.Tests
 
             Assert.Null(IsoChecker.InstalledRelease(Path.Combine(Root, "empty")));
         }
+
+        [Fact]
+        public void VerifyExtractedFindsCutShortAndMissingFiles()
+        {
+            byte[] image = GameImage(Xex(IsoChecker.DantesInfernoTitleId, Pal));
+            IsoChecker.IsoCheckResult check = IsoChecker.Check(Save(image));
+            string game = Path.Combine(Root, "game");
+            foreach (var entry in check.Files)
+            {
+                string path = Path.Combine(game, entry.Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, image.Skip((int)entry.Offset).Take((int)entry.Size).ToArray());
+            }
+            Assert.Empty(IsoChecker.VerifyExtracted(check, game));
+
+            File.WriteAllBytes(Path.Combine(game, "bigfile1.viv"), Bigfile0);
+            File.Delete(Path.Combine(game, "media", "intro.bik"));
+            Assert.Equal(new[] { "bigfile1.viv: 5 bytes instead of 13", "media/intro.bik: missing" },
+                IsoChecker.VerifyExtracted(check, game).OrderBy(p => p));
+        }
     }
 }

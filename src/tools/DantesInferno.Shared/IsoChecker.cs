@@ -196,7 +196,7 @@ namespace DantesInferno
             var problems = new List<string>();
             foreach (var entry in check.Files)
             {
-                string path = Path.Combine(gameDir, entry.Path.Replace('/', '\\'));
+                string path = Path.Combine(gameDir, entry.Path.Replace('/', Path.DirectorySeparatorChar));
                 if (!File.Exists(path))
                 {
                     problems.Add(entry.Path + ": missing");
