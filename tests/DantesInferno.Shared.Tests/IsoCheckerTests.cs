@@ -9,7 +9,6 @@ namespace DantesInferno.Tests
 {
     public class IsoCheckerTests : TestData
     {
-        const uint OtherGame = 0x4D5307E6;
         const uint Pal = 0x00FE0000;
 
         static readonly byte[] Bigfile0 = Encoding.ASCII.GetBytes("viv 0");

@@ -6,6 +6,8 @@ namespace DantesInferno.Tests
     // Small inputs the tests make for themselves, and a folder of their own for each test.
     public abstract class TestData : IDisposable
     {
+        protected const uint OtherGame = 0x4D5307E6;
+
         protected readonly string Root = Path.Combine(Path.GetTempPath(), "dantes_inferno_test_" + Guid.NewGuid().ToString("N"));
 
         protected TestData()
