@@ -11,10 +11,6 @@ namespace DantesInferno.Tests
     {
         const uint Pal = 0x00FE0000;
 
-        static readonly byte[] Bigfile0 = Encoding.ASCII.GetBytes("viv 0");
-        static readonly byte[] Bigfile1 = Encoding.ASCII.GetBytes("viv 1, longer");
-        static readonly byte[] Intro = Encoding.ASCII.GetBytes("bink");
-
         // An XEX2 header: a first optional header that is not the execution info, then the
         // execution info block at 0x60 and the security info at 0x100.
         static byte[] Xex(uint titleId, uint region)
@@ -85,19 +81,21 @@ namespace DantesInferno.Tests
             stream.Write(data, 0, data.Length);
         }
 
-        static byte[] GameImage(byte[] xex, bool withBigfile1 = true)
+        // Dante's Inferno's required files and one in a subfolder, with the given default.xex.
+        static Tuple<string, byte[]>[] GameFiles(byte[] xex)
         {
-            var files = new List<Tuple<string, byte[]>>
+            return new[]
             {
                 Tuple.Create("default.xex", xex),
-                Tuple.Create("bigfile0.viv", Bigfile0),
-                Tuple.Create("media/intro.bik", Intro),
+                Tuple.Create("bigfile0.viv", Encoding.ASCII.GetBytes("viv 0")),
+                Tuple.Create("media/intro.bik", Encoding.ASCII.GetBytes("bink")),
+                Tuple.Create("bigfile1.viv", Encoding.ASCII.GetBytes("viv 1, longer")),
             };
-            if (withBigfile1)
-            {
-                files.Add(Tuple.Create("bigfile1.viv", Bigfile1));
-            }
-            return Image(files.ToArray());
+        }
+
+        static byte[] GameImage(byte[] xex)
+        {
+            return Image(GameFiles(xex));
         }
 
         string Save(byte[] image)
@@ -110,7 +108,8 @@ namespace DantesInferno.Tests
         [Fact]
         public void CheckListsTheFilesOfAGoodImageAndNamesItsRelease()
         {
-            byte[] image = GameImage(Xex(IsoChecker.DantesInfernoTitleId, Pal));
+            var files = GameFiles(Xex(IsoChecker.DantesInfernoTitleId, Pal));
+            byte[] image = Image(files);
 
             IsoChecker.IsoCheckResult result = IsoChecker.Check(Save(image));
 
@@ -118,12 +117,11 @@ namespace DantesInferno.Tests
             Assert.False(result.KnownRelease);
             Assert.Equal("PAL release", result.Release);
             Assert.Contains("Title ID: 454108CF, media ID: 1234ABCD, region flags: 00FE0000", result.Report);
-            Assert.Equal(new[] { "bigfile0.viv", "bigfile1.viv", "default.xex", "media/intro.bik" }, result.Files.Select(f => f.Path).OrderBy(p => p));
-            foreach (var entry in result.Files)
+            Assert.Equal(files.Length, result.Files.Count);
+            foreach (var file in files)
             {
-                byte[] expected = entry.Path == "default.xex" ? Xex(IsoChecker.DantesInfernoTitleId, Pal)
-                    : entry.Path == "bigfile0.viv" ? Bigfile0 : entry.Path == "bigfile1.viv" ? Bigfile1 : Intro;
-                Assert.Equal(expected, image.Skip((int)entry.Offset).Take((int)entry.Size));
+                IsoChecker.IsoFileEntry entry = result.Files.Single(f => f.Path == file.Item1);
+                Assert.Equal(file.Item2, image.Skip((int)entry.Offset).Take((int)entry.Size));
             }
         }
 
@@ -142,7 +140,7 @@ namespace DantesInferno.Tests
             Assert.Contains("not an Xbox 360 disc image", problem(new byte[0x20000]));
             Assert.Contains("incomplete (0 MB)", problem(good.Take(0x10800).ToArray()));
             Assert.Contains("its files need", problem(good.Take(good.Length - 1).ToArray()));
-            Assert.Contains("bigfile1.viv is missing", problem(GameImage(Xex(IsoChecker.DantesInfernoTitleId, Pal), false)));
+            Assert.Contains("bigfile1.viv is missing", problem(Image(GameFiles(Xex(IsoChecker.DantesInfernoTitleId, Pal)).Where(f => f.Item1 != "bigfile1.viv").ToArray())));
             Assert.Contains("default.xex in the ISO is damaged", problem(GameImage(Encoding.ASCII.GetBytes("XEX1 not an executable"))));
             Assert.Contains("another game (title ID 4D5307E6)", problem(GameImage(Xex(OtherGame, Pal))));
         }
@@ -173,7 +171,7 @@ namespace DantesInferno.Tests
             }
             Assert.Empty(IsoChecker.VerifyExtracted(check, game));
 
-            File.WriteAllBytes(Path.Combine(game, "bigfile1.viv"), Bigfile0);
+            File.WriteAllBytes(Path.Combine(game, "bigfile1.viv"), new byte[5]);
             File.Delete(Path.Combine(game, "media", "intro.bik"));
             Assert.Equal(new[] { "bigfile1.viv: 5 bytes instead of 13", "media/intro.bik: missing" },
                 IsoChecker.VerifyExtracted(check, game).OrderBy(p => p));
