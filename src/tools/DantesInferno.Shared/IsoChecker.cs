@@ -74,7 +74,7 @@ namespace DantesInferno
                 }
                 if (partition < 0)
                 {
-                    if (MatchAt(stream, 0x800, Encoding.ASCII.GetBytes("PlayStation3")))
+                    if (MatchAt(stream, SectorSize, Encoding.ASCII.GetBytes("PlayStation3")))
                     {
                         return Fail(result, "This is a PlayStation 3 disc image. The port needs the Xbox 360 version of Dante's Inferno.");
                     }
